@@ -562,3 +562,15 @@ internal static class SingleIngredientCraftPatch
         return code;
     }
 }
+
+/// <summary>
+/// Before consumption, the game asks whether the craft is cheated. In a single-ingredient craft the
+/// selected sources answer; otherwise the game decides.
+/// </summary>
+[HarmonyPatch(typeof(InventoryGui), "CraftCheated")]
+internal static class SingleIngredientCheatedFlagPatch
+{
+    [HarmonyPrefix]
+    private static bool Prefix(Inventory inventory, Piece.Requirement[] resources, ref bool __result) =>
+        !Plugin.IsReady || !SingleIngredientCrafting.AddSelectedCheatedFlag(inventory, resources, ref __result);
+}
