@@ -88,6 +88,7 @@ public class JobTests
         var watch = Stopwatch.StartNew();
         while (!game.Log.ToString().Contains("Reloaded") && watch.Elapsed.TotalSeconds < 60)
             Chainloader.Update();
+        Chainloader.Update();
 
         Assert.Equal(4, entry.Value);
         Assert.Single(game.Log.ToString().Split('\n'), line => line.Contains("Reloaded"));
