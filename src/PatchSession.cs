@@ -6,13 +6,12 @@ using HarmonyLib;
 namespace PelteNo;
 
 /// <summary>
-/// The add-on's one Harmony instance. It records each method it patched, and its unpatch answers
+/// The add-on's one Harmony instance, which records each method it patched. Its unpatch answers
 /// whether no patch of this owner remains anywhere in the process.
 /// </summary>
 internal sealed class PatchSession
 {
     private readonly Harmony _harmony;
-    private readonly HashSet<MethodBase> _patched = new();
 
     internal PatchSession(string id) => _harmony = new Harmony(id);
 
@@ -23,23 +22,17 @@ internal sealed class PatchSession
     internal void Apply(MethodBase original, HarmonyMethod? prefix, HarmonyMethod? postfix,
         HarmonyMethod? transpiler, HarmonyMethod? finalizer, HarmonyMethod? ilmanipulator)
     {
-        _patched.Add(original);
         _harmony.Patch(original, prefix, postfix, transpiler, finalizer, ilmanipulator);
     }
 
-    internal void PatchClass(Type patchClass)
-    {
-        _harmony.CreateClassProcessor(patchClass).Patch();
-        _patched.UnionWith(_harmony.GetPatchedMethods());
-    }
+    internal void PatchClass(Type patchClass) => _harmony.CreateClassProcessor(patchClass).Patch();
 
     internal bool Unpatch()
     {
-        foreach (var method in _patched)
+        foreach (var method in new List<MethodBase>(_harmony.GetPatchedMethods()))
         {
             _harmony.Unpatch(method, HarmonyPatchType.All, _harmony.Id);
         }
-        _patched.Clear();
         foreach (var method in Harmony.GetAllPatchedMethods())
         {
             if (Harmony.GetPatchInfo(method)?.Owners.Contains(_harmony.Id) == true)
