@@ -17,13 +17,13 @@ namespace PelteNo
         {
             try
             {
-                var assuBe = AccessTools.TypeByName("WelteraCraftyBoxes.WelteraCraftyBoxesPlugin");
-                if (assuBe == null)
+                var pluginType = AccessTools.TypeByName("WelteraCraftyBoxes.WelteraCraftyBoxesPlugin");
+                if (pluginType == null)
                     throw new TypeLoadException("WelteraCraftyBoxes.WelteraCraftyBoxesPlugin was not found.");
 
                 // Looked up inside WelteraCraftyBoxes' own assembly because that is where this
                 // ServerSync copy lives.
-                var configSyncType = assuBe.Assembly.GetType("ServerSync.ConfigSync", false);
+                var configSyncType = pluginType.Assembly.GetType("ServerSync.ConfigSync", false);
                 if (configSyncType == null)
                     throw new TypeLoadException("WelteraCraftyBoxes' bundled ServerSync.ConfigSync was not found.");
 
