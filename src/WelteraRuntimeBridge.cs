@@ -24,13 +24,13 @@ namespace PelteNo
 
             internal ContainerMethods(Type type)
             {
-                var publicInstance = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
-                ItemCount = type.GetMethod("ItemCount", publicInstance, null, new[] { typeof(string) }, null);
-                GetPrefabName = type.GetMethod("GetPrefabName", publicInstance, null, Type.EmptyTypes, null);
-                GetInventory = type.GetMethod("GetInventory", publicInstance, null, Type.EmptyTypes, null);
-                Save = type.GetMethod("Save", publicInstance, null, Type.EmptyTypes, null);
+                var anyInstance = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
+                ItemCount = type.GetMethod("ItemCount", anyInstance, null, new[] { typeof(string) }, null);
+                GetPrefabName = type.GetMethod("GetPrefabName", anyInstance, null, Type.EmptyTypes, null);
+                GetInventory = type.GetMethod("GetInventory", anyInstance, null, Type.EmptyTypes, null);
+                Save = type.GetMethod("Save", anyInstance, null, Type.EmptyTypes, null);
                 ProcessContainerInventory = type.GetMethod(
-                    "ProcessContainerInventory", publicInstance, null,
+                    "ProcessContainerInventory", anyInstance, null,
                     new[] { typeof(string), typeof(int), typeof(int) }, null);
             }
 
@@ -116,16 +116,16 @@ namespace PelteNo
             }
         }
 
-        internal static List<object> GetNearbyContainers(Component player)
+        internal static List<object> GetNearbyContainers(Component origin)
         {
             var results = new List<object>();
             try
             {
-                var rangeProp = _rangeField.GetValue(null);
-                var valueProp = rangeProp == null ? null : rangeProp.GetType().GetProperty("Value");
+                var rangeEntry = _rangeField.GetValue(null);
+                var valueProp = rangeEntry == null ? null : rangeEntry.GetType().GetProperty("Value");
                 // A missing Value converts to a range of 0.
-                var range = Convert.ToSingle(valueProp == null ? null : valueProp.GetValue(rangeProp, null));
-                var enumerable = _getNearbyContainers.Invoke(null, new object[] { player, range }) as IEnumerable;
+                var range = Convert.ToSingle(valueProp == null ? null : valueProp.GetValue(rangeEntry, null));
+                var enumerable = _getNearbyContainers.Invoke(null, new object[] { origin, range }) as IEnumerable;
                 // Any failure yields an empty list, and null entries are dropped.
                 if (enumerable == null) return results;
                 foreach (var container in enumerable)
