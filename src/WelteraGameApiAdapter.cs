@@ -88,20 +88,20 @@ namespace PelteNo
             foreach (var target in targets)
                 patches.Apply(target.Item1, null, null, null, null, new HarmonyMethod(typeof(WelteraGameApiAdapter), target.Item2 ? "AdaptOre" : "Adapt"));
         }
-        private static List<Tuple<MethodBase, bool>> Discover(Assembly weltera)
+        private static List<Tuple<MethodBase, bool>> Discover(Assembly assembly)
         {
             // Only two assemblies are accepted: WelteraCraftyBoxes, validated by BaseModCompatibility,
             // and Build Camera, pinned to exactly 1.2.10.0.
-            var expected = weltera.GetName().Name == "WelteraCraftyBoxes";
-            if (!expected && weltera.GetName().Name != "Build Camera") throw new NotSupportedException("Unknown compatibility assembly " + weltera.GetName().Name);
-            if (expected) BaseModCompatibility.Resolve(weltera.GetName());
-            else if (weltera.GetName().Version != new Version(1, 2, 10, 0)) throw new NotSupportedException("This compatibility profile requires Build Camera 1.2.10.0; detected " + weltera.GetName().Version + ".");
-            int suffix = 0, message = 0, mode = 0;
+            var isBaseMod = assembly.GetName().Name == "WelteraCraftyBoxes";
+            if (!isBaseMod && assembly.GetName().Name != "Build Camera") throw new NotSupportedException("Unknown compatibility assembly " + assembly.GetName().Name);
+            if (isBaseMod) BaseModCompatibility.Resolve(assembly.GetName());
+            else if (assembly.GetName().Version != new Version(1, 2, 10, 0)) throw new NotSupportedException("This compatibility profile requires Build Camera 1.2.10.0; detected " + assembly.GetName().Version + ".");
+            int rpcCalls = 0, messageCalls = 0, placementCalls = 0;
             var additional = new HashSet<MethodBase>();
             var targets = new List<Tuple<MethodBase, bool>>();
             // The IL is scanned from the file on disk with Cecil. Each match is mapped back to a
             // runtime MethodBase through its metadata token.
-            using (var cecil = AssemblyDefinition.ReadAssembly(weltera.Location))
+            using (var cecil = AssemblyDefinition.ReadAssembly(assembly.Location))
                 foreach (var type in AllTypes(cecil.MainModule.Types))
                     foreach (var method in type.Methods)
                     {
@@ -117,18 +117,18 @@ namespace PelteNo
                             // The 5-parameter Character.Message calls are counted in both
                             // assemblies, but their methods are collected for probing only in
                             // Build Camera.
-                            if (reference != null && reference.DeclaringType.FullName == "Character" && reference.Name == "Message" && reference.Parameters.Count == 5) { message++; if (!expected) additional.Add(weltera.ManifestModule.ResolveMethod(method.MetadataToken.ToInt32())); }
-                            if (!expected && reference != null && reference.DeclaringType.FullName == "Player" && reference.Name == "UpdatePlacement" && reference.Parameters.Count == 2 && reference.Parameters[0].ParameterType.FullName == "System.Boolean" && reference.Parameters[1].ParameterType.FullName == "System.Single") { mode++; additional.Add(weltera.ManifestModule.ResolveMethod(method.MetadataToken.ToInt32())); }
+                            if (reference != null && reference.DeclaringType.FullName == "Character" && reference.Name == "Message" && reference.Parameters.Count == 5) { messageCalls++; if (!isBaseMod) additional.Add(assembly.ManifestModule.ResolveMethod(method.MetadataToken.ToInt32())); }
+                            if (!isBaseMod && reference != null && reference.DeclaringType.FullName == "Player" && reference.Name == "UpdatePlacement" && reference.Parameters.Count == 2 && reference.Parameters[0].ParameterType.FullName == "System.Boolean" && reference.Parameters[1].ParameterType.FullName == "System.Single") { placementCalls++; additional.Add(assembly.ManifestModule.ResolveMethod(method.MetadataToken.ToInt32())); }
                             // A method becomes a target only if it belongs to SmelterOnAddOrePatch
                             // and calls InvokeRPC(string, object[]).
-                            if (kind == 4 && ore) { target = true; suffix++; }
+                            if (kind == 4 && ore) { target = true; rpcCalls++; }
                         }
-                        if (target) { var resolved = weltera.ManifestModule.ResolveMethod(method.MetadataToken.ToInt32()); targets.Add(Tuple.Create(resolved, ore)); }
+                        if (target) targets.Add(Tuple.Create(assembly.ManifestModule.ResolveMethod(method.MetadataToken.ToInt32()), ore));
                     }
             // Exact counts are required. WelteraCraftyBoxes needs 2 InvokeRPC calls in exactly 1
             // method. Build Camera needs none, plus 2 Message calls and 1 UpdatePlacement call
             // spread over 3 distinct methods.
-            if (suffix != (expected ? 2 : 0) || targets.Count != (expected ? 1 : 0) || (!expected && (message != 2 || mode != 1 || additional.Count != 3))) throw new InvalidOperationException("Unexpected " + weltera.GetName().Name + " API call-site counts; no partial adaptation is accepted.");
+            if (rpcCalls != (isBaseMod ? 2 : 0) || targets.Count != (isBaseMod ? 1 : 0) || (!isBaseMod && (messageCalls != 2 || placementCalls != 1 || additional.Count != 3))) throw new InvalidOperationException("Unexpected " + assembly.GetName().Name + " API call-site counts; no partial adaptation is accepted.");
             // Probed with ore false, so these methods are only checked for readability and are
             // never rewritten.
             foreach (var method in additional) ProbeTarget(method, false);
@@ -170,7 +170,7 @@ namespace PelteNo
                     // The replacement is static, so the call becomes call instead of callvirt. The
                     // ZNetView already on the stack then becomes its first argument.
                     instruction.OpCode = Mono.Cecil.Cil.OpCodes.Call;
-                    instruction.Operand = il.Import(typeof(MachineTransferMetadata).GetMethod("InvokeRPC", new[] { typeof(ZNetView), typeof(string), typeof(object[]) }) as MethodBase);
+                    instruction.Operand = il.Import(typeof(MachineTransferMetadata).GetMethod("InvokeRPC", new[] { typeof(ZNetView), typeof(string), typeof(object[]) }));
                 }
         }
     }
