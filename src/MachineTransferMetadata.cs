@@ -127,9 +127,9 @@ namespace PelteNo
             // Pulls only into the local player's own inventory, and only when GetStatus returns 0.
             // A non-null third argument skips the pull.
             if (__args[2] != null || player == null || !ReferenceEquals(inventory, player.GetInventory()) || WelteraRuntimeBridge.PullingIsPrevented() || Convert.ToInt32(Status.Invoke(fermenter, null)) != 0) return false;
-            foreach (var component in WelteraRuntimeBridge.GetNearbyContainers(fermenter))
+            foreach (var container in WelteraRuntimeBridge.GetNearbyContainers(fermenter))
             {
-                var source = WelteraRuntimeBridge.GetInventory(component);
+                var source = WelteraRuntimeBridge.GetInventory(container);
                 if (source == null || ReferenceEquals(source, inventory)) continue;
                 foreach (var conversion in fermenter.m_conversion)
                 {
@@ -137,7 +137,7 @@ namespace PelteNo
                     var name = conversion.m_from.m_itemData.m_shared.m_name;
                     // The pull permission check uses the prefab name, while counting and lookup
                     // use the shared name.
-                    if ((!WelteraRuntimeBridge.CanPullItem(component, conversion.m_from.name)) || WelteraRuntimeBridge.GetAllowedRemoval(source.CountItems(name)) <= 0) continue;
+                    if ((!WelteraRuntimeBridge.CanPullItem(container, conversion.m_from.name)) || WelteraRuntimeBridge.GetAllowedRemoval(source.CountItems(name)) <= 0) continue;
                     var item = source.GetItem(name);
                     if (item == null || item.m_dropPrefab == null || !(bool)Allowed.Invoke(fermenter, new object[] { item })) continue;
                     var view = fermenter.GetComponent<ZNetView>();
